@@ -57,9 +57,8 @@ namespace rc.Server
                     throw new BadUsageException("Please use the lua based exports!");
                 }
 
-                // ASCII turns each non-ASCII character into '?', so such text will not come back
-                // as it was after decrypting.
-                return new object[] { false, ToBase64(Cryptography.Aes.Encrypt(System.Text.Encoding.ASCII.GetBytes(plainText), System.Text.Encoding.ASCII.GetBytes(key), FromBase64(IV))) };
+                // UTF-8 keeps every character, so text and key come back as they were after decrypting.
+                return new object[] { false, ToBase64(Cryptography.Aes.Encrypt(System.Text.Encoding.UTF8.GetBytes(plainText), System.Text.Encoding.UTF8.GetBytes(key), FromBase64(IV))) };
             }
             catch (BadUsageException e)
             {
@@ -83,7 +82,7 @@ namespace rc.Server
 
                 // The cipher text and IV must be base64, as produced by Lua_Encrypt and
                 // Lua_GenerateIV; bad input lands in the general catch.
-                return new object[] { false, System.Text.Encoding.ASCII.GetString(Cryptography.Aes.Decrypt(FromBase64(cipherText), System.Text.Encoding.ASCII.GetBytes(key), FromBase64(IV))) };
+                return new object[] { false, System.Text.Encoding.UTF8.GetString(Cryptography.Aes.Decrypt(FromBase64(cipherText), System.Text.Encoding.UTF8.GetBytes(key), FromBase64(IV))) };
             }
             catch (BadUsageException e)
             {

@@ -67,6 +67,13 @@ public class ServerMainTests
         Assert.Equal(32, Convert.FromBase64String(lines[0]).Length);
         Assert.Equal(Convert.ToBase64String(expected), lines[0]);
         Assert.Equal("twenty characters!!!", lines[1]);
+
+        // Text and key beyond ASCII: the key's own bytes are hashed, and the text comes back whole.
+        aes.Key = SHA256.HashData(Encoding.UTF8.GetBytes("clé"));
+        expected = aes.EncryptCbc(Encoding.UTF8.GetBytes("café"), new byte[16]);
+        lines = Run($"local c = exports.rc:Encrypt('café', 'clé', '{IV}')\nprint(c)\nprint(exports.rc:Decrypt(c, 'clé', '{IV}'))").Split('\n');
+        Assert.Equal(Convert.ToBase64String(expected), lines[0]);
+        Assert.Equal("café", lines[1]);
     }
 
     [Fact]

@@ -108,6 +108,8 @@ public class Resource
     {
         this.name = name;
         this.resources = resources;
+        // FXServer hands strings between Lua and C# as UTF-8.
+        Lua.State.Encoding = System.Text.Encoding.UTF8;
         Lua.LoadString(Globals, "globals").Call(this, name);
     }
 
