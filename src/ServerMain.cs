@@ -57,7 +57,8 @@ namespace rc.Server
                     throw new BadUsageException("Please use the lua based exports!");
                 }
 
-                // UTF-8 keeps every character, so text and key come back as they were after decrypting.
+                // UTF-8 keeps every character of text and key, so the text comes back as it was
+                // after decrypting.
                 return new object[] { false, ToBase64(Cryptography.Aes.Encrypt(System.Text.Encoding.UTF8.GetBytes(plainText), System.Text.Encoding.UTF8.GetBytes(key), FromBase64(IV))) };
             }
             catch (BadUsageException e)
